@@ -11,7 +11,7 @@ sealed class LoginForm : Form
     const string DefaultServerAddress = "https://desk.eltavik.foundation";
 
     public Mesh.MeshClient? Client { get; private set; }
-    public string ServerAddress => DefaultServerAddress;
+    public string ServerAddress => Environment.GetEnvironmentVariable("ZYRON_SERVER") is { Length: > 0 } address ? address : DefaultServerAddress;
     public string Username => user.Text.Trim();
     readonly TextBox user = new() { Dock = DockStyle.Fill };
     readonly TextBox password = new() { Dock = DockStyle.Fill, UseSystemPasswordChar = true };
