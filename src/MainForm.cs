@@ -21,7 +21,7 @@ sealed class MainForm : Form
         this.client = client; this.preferences = preferences; catalog = new(preferences);
         Theme.Apply(this);
         Text = "Zyron"; ClientSize = new(1100, 660); StartPosition = FormStartPosition.CenterScreen;
-        foreach (var column in Columns) devices.Columns.Add(column, column, column is "Device" or "Hostname" ? 190 : 115);
+        foreach (var column in Columns) devices.Columns.Add(column, column, column switch { "Favorite" => 70, "Device" or "Hostname" => 170, "Access" => 90, _ => 125 });
         var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
         bar.Controls.Add(new Label { Text = "Search", AutoSize = true, Margin = new(0, 9, 6, 0) }); bar.Controls.Add(search); bar.Controls.Add(onlineOnly);
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };

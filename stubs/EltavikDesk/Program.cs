@@ -39,7 +39,7 @@ sealed class Server(JsonNode data)
         if (parts.Length != 2 || Decode(parts[0]) != account || Decode(parts[1]) != password)
         {
             await peer.SendAsync(new JsonObject { ["action"] = "close", ["cause"] = "noauth" });
-            await peer.Socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "noauth", default);
+            try { await peer.Socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "noauth", default); } catch (WebSocketException) { }
             return;
         }
         await peer.SendAsync(new JsonObject { ["action"] = "userinfo", ["userinfo"] = new JsonObject { ["_id"] = UserId, ["name"] = account } });
