@@ -22,5 +22,7 @@ internal sealed class CreateDeviceGroupForm:Form
         layout.Controls.Add(buttons,0,4);
         Controls.Add(layout); AcceptButton=create; CancelButton=cancel;
         create.Click+=(_,_)=>{if(GroupName.Length==0){DialogResult=DialogResult.None;name.Focus();}};
+        // Mono ends a modal dialog as soon as the button sets DialogResult, before Click runs: keep it open there too.
+        FormClosing+=(_,e)=>{if(DialogResult==DialogResult.OK&&GroupName.Length==0)e.Cancel=true;};
     }
 }

@@ -12,7 +12,7 @@ static class CredentialStore
     {
         try { CredFree(IntPtr.Zero); return null; }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
-        { return "Remembering the login needs Windows Credential Manager, which this system does not offer. Uncheck \"Remember login\" to sign in."; }
+        { return "No Windows Credential Manager here: uncheck Remember login."; }
     });
 
     internal static bool IsSupported => problem.Value is null;
