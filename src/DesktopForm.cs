@@ -43,16 +43,19 @@ sealed class DesktopForm : Form
             if (preferences.Monitor(node.Id) is { } wanted && wanted != surface.SelectedMonitorId && surface.Monitors.Any(monitor => monitor.Id == wanted)) surface.SelectMonitor(wanted);
         };
         surface.SendPacket += packet => session.SendBinary(packet);
-        surface.FrameReady += (_, _) => session.MarkFrameReceived();
+        surface.FrameReady += (_, _) =>
+        {
+            session.MarkFrameReceived();
+            if (status.Text.StartsWith("Waiting")) ShowStatus(session.ViewOnly ? "View only." : "Connected.");
+        };
         session.Ready += () => OnUi(() => { surface.ViewOnly = session.ViewOnly; surface.StartSession(); surface.Focus(); });
         session.ReceivedBinary += data => OnUi(() =>
         {
             try { surface.ProcessData(data); }
             catch (InvalidDataException ex) { session.End(ex.Message); }
         });
-        session.StatusChanged += text => OnUi(() => status.Text = session.IsRecorded ? text + " This session is recorded." : text);
+        session.StatusChanged += text => OnUi(() => ShowStatus(text));
         session.Closed += reason => OnUi(() => { status.Text = reason; surface.ResetSession(); });
-        surface.FrameReady += (_, _) => { if (status.Text.StartsWith("Waiting")) status.Text = (session.ViewOnly ? "View only." : "Connected.") + (session.IsRecorded ? " This session is recorded." : ""); };
         preferences.TouchRecent(node.Id);
         Shown += async (_, _) =>
         {
@@ -61,6 +64,8 @@ sealed class DesktopForm : Form
         };
         FormClosed += async (_, _) => { await session.DisconnectAsync(); await session.DisposeAsync(); };
     }
+
+    void ShowStatus(string text) => status.Text = session.IsRecorded ? text + " This session is recorded." : text;
 
     void OnUi(Action action) { if (IsHandleCreated && !IsDisposed) BeginInvoke(action); }
 }
