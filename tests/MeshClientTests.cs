@@ -29,6 +29,8 @@ public class MeshClientTests
         Assert.True(client.Node("Lab Bench").CanDesktop);
         Assert.Equal("Office", client.Node("Reception PC").GroupName);
         Assert.Throws<MeshTransportException>(() => client.RequireDesktopNode(client.Node("Lobby Kiosk").Id));
+        var soon = new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
+        await Task.WhenAll(client.LoadInventoryAsync(soon), client.LoadInventoryAsync(soon), client.RequestAuthCookiesAsync(soon), client.RequestAuthCookiesAsync(soon));
     }
 
     [Fact]
