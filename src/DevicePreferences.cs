@@ -1,5 +1,3 @@
-using System.Security.Principal;
-
 namespace BrameRia;
 
 sealed class DevicePreferences
