@@ -329,10 +329,10 @@ public sealed class DesktopSurface : Control
             {
                 bool extended = (msg.LParam.ToInt64() & 0x0100_0000L) != 0;
                 bool down = msg.Msg is 0x100 or 0x104;
-                if (raw == 16) raw = (int)((msg.LParam.ToInt64() >> 16 & 0xff) == 0x36 ? 161 : 160);
-                (byte key, bool isExtended) = ((byte)raw, extended);
-                if (down) { pressedKeys.Add((key, isExtended)); Emit(KvmProtocol.Key(key, true, isExtended)); }
-                else if (pressedKeys.Remove((key, isExtended))) Emit(KvmProtocol.Key(key, false, isExtended));
+                if (raw == 16) raw = (msg.LParam.ToInt64() >> 16 & 0xff) == 0x36 ? 161 : 160;
+                byte key = (byte)raw;
+                if (down) { pressedKeys.Add((key, extended)); Emit(KvmProtocol.Key(key, true, extended)); }
+                else if (pressedKeys.Remove((key, extended))) Emit(KvmProtocol.Key(key, false, extended));
                 return true;
             }
         }
